@@ -1,0 +1,283 @@
+using System;
+using Autodesk.AutoCAD.Windows.OPM;
+using System.Runtime.InteropServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.Civil.DatabaseServices;
+using WuKongMgd;
+using WuKong;
+using AssemblyLabeling;
+using Autodesk.AutoCAD.EditorInput;
+
+
+namespace WuKong
+{
+    [System.Runtime.InteropServices.GuidAttribute("F60AE3DA-0373-4d24-82D2-B2646517ABCB")]
+    [ProgId("OPMNetSample.CustomProperty.1")]
+    [ClassInterface(ClassInterfaceType.None)]
+    [ComDefaultInterface(typeof(IDynamicProperty2))]
+    [ComVisible(true)]
+    public class LabelFontSizeProperty : IDynamicProperty2
+    {
+       
+        public void GetGUID(out Guid propGUID)
+        {
+            propGUID = new Guid(Strings.StringTable.GetCachedString9());
+        }
+
+        public void GetDisplayName(out string szName)
+        {
+            szName = Strings.StringTable.GetCachedString10();
+        }
+
+        public void IsPropertyEnabled(System.Object pUnk, out int bEnabled)
+        {
+            bEnabled = 1;
+        }
+
+        public void IsPropertyReadOnly(out int bReadonly)
+        {
+            bReadonly = 0;
+        }
+
+        public void GetDescription(out string szName)
+        {
+            szName = Strings.StringTable.GetCachedString10();
+        }
+
+        public void GetCurrentValueName(out string szName)
+        {
+            throw new COMException(null, unchecked((int)0x80004001));
+        }
+
+        public void GetCurrentValueType(out ushort varType)
+        {
+            varType = (ushort)VarEnum.VT_R8;
+        }
+
+        public void GetCurrentValueData(Object pUnk, ref object pVarData)
+        {
+
+
+            Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            // get the current selection
+            PromptSelectionResult selectionRes = ed.SelectImplied();
+            if (selectionRes.Status == PromptStatus.OK)
+            {
+                var ids = selectionRes.Value;
+                if (ids.Count == 1)
+                {
+                    var id2 = selectionRes.Value.GetObjectIds()[0];
+                    using (var t2 = id2.Database.TransactionManager.StartTransaction())
+                    {
+                        var e2 = t2.GetObject(id2, OpenMode.ForRead) as MgCTGCodeLabel;
+                        pVarData = e2.FontSize;
+                    }
+
+                }
+            }
+
+        }
+
+
+       
+        public void SetCurrentValueData(System.Object pUnk, object varData)
+        {
+            var fontSize = (double)varData;
+
+            Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            // get the current selection
+            PromptSelectionResult selectionRes = ed.SelectImplied();
+            if (selectionRes.Status == PromptStatus.OK)
+            {
+                var ids = selectionRes.Value;
+                if (ids.Count == 1)
+                {
+                    var ed2 = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                    var id2 = selectionRes.Value.GetObjectIds()[0];
+                    using (var mLock = ed2.LockDocument())
+                    {
+                        using (var t2 = id2.Database.TransactionManager.StartTransaction())
+                        {
+                            var e2 = t2.GetObject(id2, OpenMode.ForRead) as MgCTGCodeLabel;
+                            var type = e2.LabelType;
+                            var subassemblyId = e2.SubassemblyId;
+                            if (!subassemblyId.IsNull)
+                            {
+                                var subassembly = subassemblyId.GetObject(OpenMode.ForRead) as Subassembly;
+                                var assemblyId2 = subassembly.AssemblyId;
+                                var helper2 = new AssemblyLabelFinder(assemblyId2);
+                                var ids2 = helper2.GetLabels();
+                                foreach (var id in ids2)
+                                {
+                                    var lv = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
+                                    if (lv.LabelType != type)
+                                        continue;
+                                    lv.FontSize = fontSize;
+                                }
+                            }
+                            else
+                            {
+                                var list = id2.Database.FindEntities<MgCTGCodeLabel>();
+                                foreach (var lv in list)
+                                {
+                                    
+                                    var l = lv.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
+                                    if (l.LabelType != type)
+                                        continue;
+                                    l.FontSize = fontSize;
+
+                                }
+
+                            }
+
+                            t2.Commit();
+                        }
+                    }
+
+
+                }
+            }
+            ed.Regen();
+
+        }
+
+        public void Connect(System.Object pSink)
+        {
+            m_pDynamicPropertyNotify = (IDynamicPropertyNotify2)pSink;
+        }
+
+        public void Disconnect()
+        {
+            m_pDynamicPropertyNotify = null;
+        }
+        IDynamicPropertyNotify2 m_pDynamicPropertyNotify = null;
+
+    }
+
+
+    [System.Runtime.InteropServices.GuidAttribute("066DA588-80ED-45D9-81D6-ACD0B8EABAAD")]
+    [ProgId("OPMNetSample.CustomProperty.1")]
+    [ClassInterface(ClassInterfaceType.None)]
+    [ComDefaultInterface(typeof(IDynamicProperty2))]
+    [ComVisible(true)]
+    public class LabelOffsetYProperty : IDynamicProperty2
+    {
+        public void GetGUID(out Guid propGUID)
+        {
+            propGUID = new Guid(Strings.StringTable.GetCachedString11());
+        }
+
+        public void GetDisplayName(out string szName)
+        {
+            szName = Strings.StringTable.GetCachedString12();
+        }
+
+        public void IsPropertyEnabled(System.Object pUnk, out int bEnabled)
+        {
+            bEnabled = 1;
+        }
+
+        public void IsPropertyReadOnly(out int bReadonly)
+        {
+            bReadonly = 0;
+        }
+
+        public void GetDescription(out string szName)
+        {
+            szName = Strings.StringTable.GetCachedString12();
+        }
+
+        public void GetCurrentValueName(out string szName)
+        {
+            throw new COMException(null, unchecked((int)0x80004001));
+        }
+
+        public void GetCurrentValueType(out ushort varType)
+        {
+            varType = (ushort)VarEnum.VT_R8;
+        }
+
+        public void GetCurrentValueData(Object pUnk, ref object pVarData)
+        {
+            Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            // get the current selection
+            PromptSelectionResult selectionRes = ed.SelectImplied();
+            if (selectionRes.Status == PromptStatus.OK)
+            {
+                var ids = selectionRes.Value;
+                if (ids.Count == 1)
+                {
+                    var id2 = selectionRes.Value.GetObjectIds()[0];
+                    using (var t2 = id2.Database.TransactionManager.StartTransaction())
+                    {
+                        var e2 = t2.GetObject(id2, OpenMode.ForRead) as MgCTGCodeLabel;
+                        pVarData = e2.OffsetY;
+                    }
+
+                }
+            }
+
+        }
+
+
+
+        public void SetCurrentValueData(System.Object pUnk, object varData)
+        {
+            var offsety = (double)varData;
+
+            Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            // get the current selection
+            PromptSelectionResult selectionRes = ed.SelectImplied();
+            if (selectionRes.Status == PromptStatus.OK)
+            {
+                var ids = selectionRes.Value;
+                if (ids.Count == 1)
+                {
+                    var ed2 = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                    var id2 = selectionRes.Value.GetObjectIds()[0];
+                    using (var mLock = ed2.LockDocument())
+                    {
+                        using (var t2 = id2.Database.TransactionManager.StartTransaction())
+                        {
+                            var e2 = t2.GetObject(id2, OpenMode.ForRead) as MgCTGCodeLabel;
+                            var isPointLabel = e2.IsPointLabel;
+                            var subassemblyId = e2.SubassemblyId;
+
+                            var subassembly = subassemblyId.GetObject(OpenMode.ForRead) as Subassembly;
+                            var assemblyId2 = subassembly.AssemblyId;
+                            var helper2 = new AssemblyLabelFinder(assemblyId2);
+                            var ids2 = helper2.GetLabels();
+                            foreach (var id in ids2)
+                            {
+                                var lv = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
+                                if (lv.IsPointLabel != isPointLabel)
+                                    continue;
+                                lv.OffsetY = offsety;
+                            }
+
+
+
+                            t2.Commit();
+                        }
+                    }
+
+
+                }
+            }
+            ed.Regen();
+
+        }
+
+        public void Connect(System.Object pSink)
+        {
+            m_pDynamicPropertyNotify = (IDynamicPropertyNotify2)pSink;
+        }
+
+        public void Disconnect()
+        {
+            m_pDynamicPropertyNotify = null;
+        }
+        IDynamicPropertyNotify2 m_pDynamicPropertyNotify = null;
+
+    }
+}
