@@ -18,6 +18,7 @@ namespace WuKong
 {
     public class Commands
     {
+        [Autodesk.AutoCAD.Runtime.CommandMethod("CTGAddAssemblyPointLabel")]
         public static void CTGAddAssemblyPointLabel()
         {
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
@@ -44,6 +45,7 @@ namespace WuKong
             }
         }
 
+        [Autodesk.AutoCAD.Runtime.CommandMethod("CTGAddAssemblyLinkLabel")]
         public static void CTGAddAssemblyLinkLabel()
         {
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
@@ -70,6 +72,7 @@ namespace WuKong
             }
         }
 
+        [Autodesk.AutoCAD.Runtime.CommandMethod("CTGApplyMappingToCorridor")]
         public static void CTGApplyMappingToCorridor()
         {
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
@@ -134,6 +137,7 @@ namespace WuKong
             }
         }
 
+        [Autodesk.AutoCAD.Runtime.CommandMethod("CTGDrawCorridorLabel")]
         public static void CTGDrawCorridorLabel()
         {
             ObjectId corridorId = ObjectId.Null;
@@ -199,6 +203,7 @@ namespace WuKong
             }
         }
 
+        [Autodesk.AutoCAD.Runtime.CommandMethod("CTGDrawCorridorSection")]
         public static void CTGDrawCorridorSection()
         {
             ObjectId corridorId = ObjectId.Null;

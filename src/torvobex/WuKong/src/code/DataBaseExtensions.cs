@@ -151,6 +151,23 @@ namespace AssemblyLabeling
         }
     }
 
+    static class DataBaseExtensions
+    {
+        public static List<ObjectId> FindEntities<T>(this Database db) where T : Autodesk.AutoCAD.DatabaseServices.Entity
+        {
+            var result = new List<ObjectId>();
+            using (var transaction = db.TransactionManager.StartTransaction())
+            {
+                var space = transaction.GetObject(db.CurrentSpaceId, OpenMode.ForRead) as BlockTableRecord;
+                foreach (ObjectId id in space)
+                {
+                    if (transaction.GetObject(id, OpenMode.ForRead) is T) result.Add(id);
+                }
+            }
+            return result;
+        }
+    }
+
     class ColorCycler
     {
         private int index;
