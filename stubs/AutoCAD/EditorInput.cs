@@ -117,7 +117,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             output.Write(message);
             var line = input.ReadLine();
-            if (echo) output.WriteLine(line);
+            if (echo) output.Write(line);
             return line?.Trim();
         }
 
