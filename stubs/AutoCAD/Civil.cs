@@ -245,7 +245,7 @@ namespace Autodesk.Civil.DatabaseServices
             CorridorCodes.AddRange(codes);
         }
 
-        public Point3d StationOffsetElevationToBaseline { get; internal set; }
+        public Point3d StationOffsetElevationToBaseline { get; }
         public CorridorCodeCollection CorridorCodes { get; } = new CorridorCodeCollection();
     }
 
