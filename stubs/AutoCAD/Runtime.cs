@@ -29,14 +29,13 @@ namespace Autodesk.AutoCAD.Runtime
     public class RXClass
     {
         static readonly Dictionary<Type, RXClass> classes = new Dictionary<Type, RXClass>();
-        RXClass(Type type) { Name = type.GetCustomAttribute<WrapperAttribute>()?.Name ?? type.Name; }
-        public string Name { get; }
+        RXClass() { }
 
         public static RXClass GetClass(Type type)
         {
             lock (classes)
             {
-                if (!classes.TryGetValue(type, out var rxClass)) classes[type] = rxClass = new RXClass(type);
+                if (!classes.TryGetValue(type, out var rxClass)) classes[type] = rxClass = new RXClass();
                 return rxClass;
             }
         }
