@@ -41,6 +41,14 @@ public class CommandTests
         return subassembly;
     }
 
+    // A second assembly (9) at the origin, with one subassembly (A).
+    static void OtherAssembly(Document document)
+    {
+        var other = new Autodesk.Civil.DatabaseServices.Assembly(new Point3d(0, 0, 0));
+        Append(document, other);
+        other.AddSubassembly(Append(document, Subassembly((0, 0, "Crown"), (2, 0, "ETW"))));
+    }
+
     static ObjectId Append(Document document, Entity entity) =>
         ((BlockTableRecord)document.Database.CurrentSpaceId.GetObject(OpenMode.ForWrite)).AppendEntity(entity);
 
@@ -77,9 +85,7 @@ public class CommandTests
     public void RerunReplacesOnlyTheLabelsOfItsOwnKindAndAssembly()
     {
         var document = Drawing("9\n2\n2\n2\n");
-        var other = new Autodesk.Civil.DatabaseServices.Assembly(new Point3d(0, 0, 0));
-        Append(document, other);
-        other.AddSubassembly(Append(document, Subassembly((0, 0, "Crown"), (2, 0, "ETW"))));
+        OtherAssembly(document);
         Commands.CTGAddAssemblyPointLabel();
         Commands.CTGAddAssemblyPointLabel();
         Commands.CTGAddAssemblyLinkLabel();
@@ -172,10 +178,12 @@ public class CommandTests
         finally { application.Terminate(); }
     }
 
-    // The reference drawing with labels of each type, then the value set through the property with the label picked first.
+    // The reference drawing and the other assembly, with labels of each type, then the value set through the property with the label picked first.
     static List<MgCTGCodeLabel> Set(string property, double value, System.Func<List<MgCTGCodeLabel>, MgCTGCodeLabel> pick)
     {
-        var document = Drawing("2\n2\n8\n40\n8\n40\n7\n500,500\n");
+        var document = Drawing("2\n9\n2\n8\n40\n8\n40\n7\n500,500\n");
+        OtherAssembly(document);
+        Commands.CTGAddAssemblyPointLabel();
         Commands.CTGAddAssemblyPointLabel();
         Commands.CTGAddAssemblyLinkLabel();
         Commands.CTGDrawCorridorLabel();
@@ -198,10 +206,10 @@ public class CommandTests
     }
 
     [Fact]
-    public void FontSizeGoesToEveryLabelOfTheSameType()
+    public void FontSizeGoesToEveryLabelOfTheSameTypeAndAssembly()
     {
         var labels = Set("Label Font Size", 2.5, l => l.First());
-        Assert.All(labels, l => Assert.Equal(l.LabelType == LabelType.Assembly ? 2.5 : 1, l.FontSize));
+        Assert.All(labels, l => Assert.Equal(l.LabelType == LabelType.Assembly && l.SubassemblyId.Handle.Value < 5 ? 2.5 : 1, l.FontSize));
         labels = Set("Label Font Size", 3, l => l.Last());
         Assert.All(labels, l => Assert.Equal(l.LabelType == LabelType.Profile ? 3 : 1, l.FontSize));
         WithProperties(properties =>
@@ -214,16 +222,20 @@ public class CommandTests
     }
 
     [Fact]
-    public void OffsetXGoesToEveryLabelOfTheSameKind()
+    public void OffsetXGoesToEveryLabelOfTheSameKindAndAssemblyOrType()
     {
         var labels = Set("Label Offset X", 0.5, l => l.First());
-        Assert.All(labels, l => Assert.Equal(l.IsPointLabel ? 0.5 : 0, l.OffsetX));
+        Assert.All(labels, l => Assert.Equal(l.LabelType == LabelType.Assembly && l.IsPointLabel && l.SubassemblyId.Handle.Value < 5 ? 0.5 : 0, l.OffsetX));
+        labels = Set("Label Offset X", 0.5, l => l.Last());
+        Assert.All(labels, l => Assert.Equal(l.LabelType == LabelType.Profile ? 0.5 : 0, l.OffsetX));
     }
 
     [Fact]
-    public void OffsetYGoesToEveryLabelOfTheSameKind()
+    public void OffsetYGoesToEveryLabelOfTheSameKindAndAssemblyOrType()
     {
         var labels = Set("Label Offset Y", 0.5, l => l.First());
-        Assert.All(labels, l => Assert.Equal(l.IsPointLabel ? 0.5 : 0, l.OffsetY));
+        Assert.All(labels, l => Assert.Equal(l.LabelType == LabelType.Assembly && l.IsPointLabel && l.SubassemblyId.Handle.Value < 5 ? 0.5 : 0, l.OffsetY));
+        labels = Set("Label Offset Y", 0.5, l => l.Last());
+        Assert.All(labels, l => Assert.Equal(l.LabelType == LabelType.Profile ? 0.5 : 0, l.OffsetY));
     }
 }

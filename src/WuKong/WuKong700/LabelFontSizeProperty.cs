@@ -243,16 +243,29 @@ namespace WuKong
                             var isPointLabel = e2.IsPointLabel;
                             var subassemblyId = e2.SubassemblyId;
 
-                            var subassembly = subassemblyId.GetObject(OpenMode.ForRead) as Subassembly;
-                            var assemblyId2 = subassembly.AssemblyId;
-                            var helper2 = new AssemblyLabelFinder(assemblyId2);
-                            var ids2 = helper2.GetLabels();
-                            foreach (var id in ids2)
+                            if (!subassemblyId.IsNull)
                             {
-                                var lv = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
-                                if (lv.IsPointLabel != isPointLabel)
-                                    continue;
-                                lv.OffsetY = offsety;
+                                var subassembly = subassemblyId.GetObject(OpenMode.ForRead) as Subassembly;
+                                var assemblyId2 = subassembly.AssemblyId;
+                                var helper2 = new AssemblyLabelFinder(assemblyId2);
+                                var ids2 = helper2.GetLabels();
+                                foreach (var id in ids2)
+                                {
+                                    var lv = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
+                                    if (lv.IsPointLabel != isPointLabel)
+                                        continue;
+                                    lv.OffsetY = offsety;
+                                }
+                            }
+                            else
+                            {
+                                foreach (var id in id2.Database.FindEntities<MgCTGCodeLabel>())
+                                {
+                                    var lv = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
+                                    if (lv.LabelType != e2.LabelType || lv.IsPointLabel != isPointLabel)
+                                        continue;
+                                    lv.OffsetY = offsety;
+                                }
                             }
 
 

@@ -63,7 +63,7 @@ namespace AssemblyLabeling
 
                 if (kind == allLabels)
                 {
-                    return labelIds;
+                    return labelIds.Where(id => subassemblyIds.Contains((id.GetObject(OpenMode.ForRead) as MgCTGCodeLabel).SubassemblyId)).ToList();
                 }
                 else
                 {
