@@ -23,7 +23,7 @@ namespace WuKong
         {
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
 
-            ObjectId assemblyId = ed.SelectEntity<Assembly>(StringTable.GetCachedString0(), StringTable.GetCachedString1());
+            ObjectId assemblyId = ed.SelectEntity<Assembly>(StringTable.GetAssemblyPrompt(), StringTable.GetAssemblyRejectMessage());
             if (assemblyId.IsNull) return;
             AssemblyLabelFinder labelFinder = new AssemblyLabelFinder(assemblyId);
             var oldEntityIdList = labelFinder.GetPointLabels();
@@ -50,7 +50,7 @@ namespace WuKong
         {
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
 
-            ObjectId assemblyId = ed.SelectEntity<Assembly>(StringTable.GetCachedString0(), StringTable.GetCachedString1());
+            ObjectId assemblyId = ed.SelectEntity<Assembly>(StringTable.GetAssemblyPrompt(), StringTable.GetAssemblyRejectMessage());
             if (assemblyId.IsNull) return;
             AssemblyLabelFinder labelFinder = new AssemblyLabelFinder(assemblyId);
             var oldEntityIdList = labelFinder.GetLineLabels();
@@ -78,8 +78,8 @@ namespace WuKong
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
 
             //选择走廊
-            ObjectId corridorId = ed.SelectEntity<Corridor>(StringTable.GetCachedString2(),
-                                StringTable.GetCachedString3());
+            ObjectId corridorId = ed.SelectEntity<Corridor>(StringTable.GetCorridorPrompt(),
+                                StringTable.GetCorridorRejectMessage());
 
             if (corridorId.IsNull) return;
 
@@ -217,9 +217,9 @@ namespace WuKong
             Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
             Database db = doc.Database;
-            ObjectId surfaceId = ed.SelectEntity<Autodesk.Civil.DatabaseServices.Surface>(StringTable.GetCachedString4(), StringTable.GetCachedString5());
+            ObjectId surfaceId = ed.SelectEntity<Autodesk.Civil.DatabaseServices.Surface>(StringTable.GetSurfacePrompt(), StringTable.GetSurfaceRejectMessage());
             if (surfaceId.IsNull) return;
-            Point2d pointOnCenterLine = ed.SelectPoint3d(StringTable.GetCachedString6()).ToPoint2d();
+            Point2d pointOnCenterLine = ed.SelectPoint3d(StringTable.GetSectionPointPrompt()).ToPoint2d();
             if (pointOnCenterLine.IsValid())
             {
                 using (var transaction = db.TransactionManager.StartTransaction())
@@ -282,9 +282,9 @@ namespace WuKong
                     db.AppendEntity(centerPoint);
                     DBText text = new DBText()
                     {
-                        TextString = string.Format(StringTable.GetCachedString7(),
+                        TextString = string.Format(StringTable.GetStationFormat(),
                                                  (int)(station / 1000),
-                                         (station % 1000).ToString(StringTable.GetCachedString8())),
+                                         (station % 1000).ToString(StringTable.GetMetresFormat())),
                         Position = pointOnCenterLine.ToPoint3d()
                     };
                     text.ColorIndex = 7;

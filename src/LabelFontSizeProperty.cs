@@ -21,12 +21,12 @@ namespace WuKong
        
         public void GetGUID(out Guid propGUID)
         {
-            propGUID = new Guid(Strings.StringTable.GetCachedString9());
+            propGUID = new Guid(Strings.StringTable.GetFontSizePropertyGuid());
         }
 
         public void GetDisplayName(out string szName)
         {
-            szName = Strings.StringTable.GetCachedString10();
+            szName = Strings.StringTable.GetFontSizePropertyName();
         }
 
         public void IsPropertyEnabled(System.Object pUnk, out int bEnabled)
@@ -41,7 +41,7 @@ namespace WuKong
 
         public void GetDescription(out string szName)
         {
-            szName = Strings.StringTable.GetCachedString10();
+            szName = Strings.StringTable.GetFontSizePropertyName();
         }
 
         public void GetCurrentValueName(out string szName)
@@ -164,12 +164,12 @@ namespace WuKong
     {
         public void GetGUID(out Guid propGUID)
         {
-            propGUID = new Guid(Strings.StringTable.GetCachedString11());
+            propGUID = new Guid(Strings.StringTable.GetOffsetYPropertyGuid());
         }
 
         public void GetDisplayName(out string szName)
         {
-            szName = Strings.StringTable.GetCachedString12();
+            szName = Strings.StringTable.GetOffsetYPropertyName();
         }
 
         public void IsPropertyEnabled(System.Object pUnk, out int bEnabled)
@@ -184,7 +184,7 @@ namespace WuKong
 
         public void GetDescription(out string szName)
         {
-            szName = Strings.StringTable.GetCachedString12();
+            szName = Strings.StringTable.GetOffsetYPropertyName();
         }
 
         public void GetCurrentValueName(out string szName)

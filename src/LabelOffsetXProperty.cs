@@ -20,12 +20,12 @@ namespace WuKong
     {
         public void GetGUID(out Guid propGUID)
         {
-            propGUID = new Guid(Strings.StringTable.GetCachedString15());
+            propGUID = new Guid(Strings.StringTable.GetOffsetXPropertyGuid());
         }
 
         public void GetDisplayName(out string szName)
         {
-            szName = Strings.StringTable.GetCachedString16();
+            szName = Strings.StringTable.GetOffsetXPropertyName();
         }
 
         public void IsPropertyEnabled(System.Object pUnk, out int bEnabled)
@@ -40,7 +40,7 @@ namespace WuKong
 
         public void GetDescription(out string szName)
         {
-            szName = Strings.StringTable.GetCachedString16();
+            szName = Strings.StringTable.GetOffsetXPropertyName();
         }
 
         public void GetCurrentValueName(out string szName)

@@ -30,14 +30,14 @@ namespace WuKong
         public static bool SelectCorridorAndGetAlignmentAndStation(ref ObjectId corridorId, ref ObjectId alignmentId, ref double station)
         {
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
-            corridorId = ed.SelectEntity<Corridor>(StringTable.GetCachedString2(), StringTable.GetCachedString3());
+            corridorId = ed.SelectEntity<Corridor>(StringTable.GetCorridorPrompt(), StringTable.GetCorridorRejectMessage());
             if (corridorId.IsNull) return false;
             using (var transaction = corridorId.Database.TransactionManager.StartTransaction())
             {
                 var corridor = transaction.GetObject(corridorId, OpenMode.ForRead) as Corridor;
                 alignmentId = corridor.Baselines[0].AlignmentId;
             }
-            var result = ed.GetDouble(StringTable.GetCachedString14());
+            var result = ed.GetDouble(StringTable.GetStationPrompt());
             if (result.Status != PromptStatus.OK) return false;
             station = result.Value;
             return true;

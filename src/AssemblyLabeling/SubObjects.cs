@@ -41,7 +41,7 @@ namespace AssemblyLabeling
                 var corridor = transaction.GetObject(corridorId, OpenMode.ForWrite) as Corridor;
                 var baseline = corridor.Baselines[0];
                 var region = baseline.BaselineRegions[0];
-                region.AddStation(station, Strings.StringTable.GetCachedString13());
+                region.AddStation(station, Strings.StringTable.GetSectionStationDescription());
                 corridor.Rebuild();
                 var appliedAssembly = region.AppliedAssemblies.GetItemAt(station);
 
