@@ -168,11 +168,11 @@ namespace WuKong
 
                 transaction.Commit();
             }
-            foreach (CorridorPoint markPoint in markList.Subentries)
+            foreach (CorridorPoint markPoint in markList.Points)
             {
                 if (markPoint.Codes.Count == 0) continue;
                 Point3d basePoint = pointOnCenterLine + referenceVector * markPoint.Offset + Vector3d.ZAxis * markPoint.Elevation;
-                List<CorridorLink> markLinkList = markList.Groups.Where(l => (Utils.FuzzyEqual(markPoint.Offset, l.EndOffset) && Utils.FuzzyEqual(markPoint.Elevation, l.EndElevation)) || (Utils.FuzzyEqual(markPoint.Offset, l.StartOffset) && Utils.FuzzyEqual(markPoint.Elevation, l.StartElevation))).ToList();
+                List<CorridorLink> markLinkList = markList.Links.Where(l => (Utils.FuzzyEqual(markPoint.Offset, l.EndOffset) && Utils.FuzzyEqual(markPoint.Elevation, l.EndElevation)) || (Utils.FuzzyEqual(markPoint.Offset, l.StartOffset) && Utils.FuzzyEqual(markPoint.Elevation, l.StartElevation))).ToList();
                 List<CorridorLink> markLinkListWithASCOrder = new List<CorridorLink>();
                 for (int i = 0; i < markLinkList.Count; i++)
                 {
@@ -212,8 +212,8 @@ namespace WuKong
             if (!Utils.SelectCorridorAndGetAlignmentAndStation(ref corridorId, ref alignmentId, ref station)) return;
             CorridorSectionBuilder sectionBuilder = new CorridorSectionBuilder(corridorId, station);
             SubassemblyCollection markList = sectionBuilder.Build();
-            double minX = markList.Subentries.Min(l => l.Offset);
-            double maxX = markList.Subentries.Max(l => l.Offset);
+            double minX = markList.Points.Min(l => l.Offset);
+            double maxX = markList.Points.Max(l => l.Offset);
             Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
             Database db = doc.Database;
@@ -292,7 +292,7 @@ namespace WuKong
                     db.AppendEntity(diagonalText);
                     transaction.Commit();
                 }
-                foreach (CorridorLink markLink in markList.Groups)
+                foreach (CorridorLink markLink in markList.Links)
                 {
                     Point2d sourcePoint = pointOnCenterLine + new Vector2d(markLink.StartOffset, markLink.StartElevation);
                     Point2d destPoint = pointOnCenterLine + new Vector2d(markLink.EndOffset, markLink.EndElevation);
@@ -300,11 +300,11 @@ namespace WuKong
                     link.Color = Autodesk.AutoCAD.Colors.Color.FromRgb(255, 255, 255);
                     db.AppendEntity(link);
                 }
-                foreach (CorridorPoint markPoint in markList.Subentries)
+                foreach (CorridorPoint markPoint in markList.Points)
                 {
                     if (markPoint.Codes.Empty()) continue;
                     Point2d basePoint = pointOnCenterLine + new Vector2d(markPoint.Offset, markPoint.Elevation);
-                    List<CorridorLink> markLinkList = markList.Groups.Where(l => (Utils.FuzzyEqual(markPoint.Offset, l.EndOffset) && Utils.FuzzyEqual(markPoint.Elevation, l.EndElevation)) || (Utils.FuzzyEqual(markPoint.Offset, l.StartOffset) && Utils.FuzzyEqual(markPoint.Elevation, l.StartElevation))).ToList();
+                    List<CorridorLink> markLinkList = markList.Links.Where(l => (Utils.FuzzyEqual(markPoint.Offset, l.EndOffset) && Utils.FuzzyEqual(markPoint.Elevation, l.EndElevation)) || (Utils.FuzzyEqual(markPoint.Offset, l.StartOffset) && Utils.FuzzyEqual(markPoint.Elevation, l.StartElevation))).ToList();
                     List<CorridorLink> markLinkListWithASCOrder = new List<CorridorLink>();
                     for (int i = 0; i < markLinkList.Count; i++)
                     {

@@ -82,7 +82,7 @@ namespace AssemblyLabeling
                         links.Add(new CorridorLink() { StartOffset = link.CalculatedPoints[0].StationOffsetElevationToBaseline.Y, StartElevation = link.CalculatedPoints[0].StationOffsetElevationToBaseline.Z, EndOffset = link.CalculatedPoints[1].StationOffsetElevationToBaseline.Y, EndElevation = link.CalculatedPoints[1].StationOffsetElevationToBaseline.Z });
                     }
                 }
-                return new SubassemblyCollection() { Subentries = points, Groups = links };
+                return new SubassemblyCollection() { Points = points, Links = links };
             }
         }
     }

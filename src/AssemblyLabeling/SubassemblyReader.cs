@@ -9,8 +9,8 @@ namespace AssemblyLabeling
 {
     class SubassemblyCollection
     {
-        public List<CorridorPoint> Subentries { get; set; }
-        public List<CorridorLink> Groups { get; set; }
+        public List<CorridorPoint> Points { get; set; }
+        public List<CorridorLink> Links { get; set; }
     }
 
     class SubassemblyReader
