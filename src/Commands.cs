@@ -117,7 +117,7 @@ namespace WuKong
                                 }
                                 foreach (CalculatedLink link in appliedSubassembly.Links)
                                 {
-                                    var linkId = pointMatcher.FindBestPoint(link);
+                                    var linkId = pointMatcher.FindBestLink(link);
                                     if (linkCodeMap.Keys.Contains(linkId) && linkCodeMap[linkId].Count > 0)
                                     {
                                         List<string> codeList = linkCodeMap[linkId];

@@ -162,7 +162,7 @@ public class CommandTests
         Assert.Equal(0, matcher.FindBestPoint(Calculated(document, 0, 1)));
         moved.AddLink(1, 0, new string[0]);
         var link = All<Corridor>(document)[0].Baselines[0].BaselineRegions[0].AppliedAssemblies[2].GetAppliedSubassemblies()[0].Links[0];
-        Assert.Equal(1, new PointMatcher(moved.ObjectId).FindBestPoint(link));
+        Assert.Equal(1, new PointMatcher(moved.ObjectId).FindBestLink(link));
     }
 
     // Loads the plug-in as AutoCAD does, runs the test with its properties of CTGCodeLabel by name, then unloads it.

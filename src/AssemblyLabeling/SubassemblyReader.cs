@@ -65,7 +65,7 @@ namespace AssemblyLabeling
         }
 
         // the subassembly link whose two points are nearest to the corridor link's two points
-        public int FindBestPoint(CalculatedLink link)
+        public int FindBestLink(CalculatedLink link)
         {
             return subassembly.Links.MinBy(l => Distance(l.Points[0], link.CalculatedPoints[0]) + Distance(l.Points[1], link.CalculatedPoints[1])).Index;
         }
