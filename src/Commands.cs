@@ -150,8 +150,8 @@ namespace WuKong
             Vector3d referenceVector = Vector3d.XAxis;
             using (var transaction = corridorId.Database.TransactionManager.StartTransaction())
             {
-                Corridor currentCorriodr = transaction.GetObject(corridorId, OpenMode.ForWrite) as Corridor;
-                var baseline = currentCorriodr.Baselines[0];
+                Corridor currentCorridor = transaction.GetObject(corridorId, OpenMode.ForWrite) as Corridor;
+                var baseline = currentCorridor.Baselines[0];
                 Profile profile = baseline.ProfileId.GetObject(OpenMode.ForRead) as Profile;
                 double elevation = profile.ElevationAt(station);
 
@@ -288,8 +288,7 @@ namespace WuKong
                         Position = pointOnCenterLine.ToPoint3d()
                     };
                     text.ColorIndex = 7;
-                    DBText diagonalText = text;
-                    db.AppendEntity(diagonalText);
+                    db.AppendEntity(text);
                     transaction.Commit();
                 }
                 foreach (CorridorLink markLink in markList.Links)
