@@ -238,7 +238,7 @@ namespace WuKong
                     {
                         currentAlignment.PointLocation(station, 0, ref pointOnCenterLineX, ref pointOnCenterLineY);
                         Autodesk.AutoCAD.DatabaseServices.Line surfaceProjectionLine = new Autodesk.AutoCAD.DatabaseServices.Line(new Point3d(pointOnCenterLineX, pointOnCenterLineY, 0), pointOnCenterLine.ToPoint3d());
-                        surfaceProjectionLine.ColorIndex = 2;
+                        surfaceProjectionLine.ColorIndex = (int)ColorIndex.Yellow;
                         db.AppendEntity(surfaceProjectionLine);
                     }
                     catch (Exception ex)
@@ -278,7 +278,7 @@ namespace WuKong
                         db.AppendEntity(surfacePointLocationPolyline);
                     }
                     Circle centerPoint = new Circle(pointOnCenterLine.ToPoint3d(), Vector3d.ZAxis, 0.05);
-                    centerPoint.ColorIndex = 1;
+                    centerPoint.ColorIndex = (int)ColorIndex.Red;
                     db.AppendEntity(centerPoint);
                     DBText text = new DBText()
                     {
