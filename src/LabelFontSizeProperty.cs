@@ -66,11 +66,11 @@ namespace WuKong
                 var ids = selectionRes.Value;
                 if (ids.Count == 1)
                 {
-                    var id2 = selectionRes.Value.GetObjectIds()[0];
-                    using (var t2 = id2.Database.TransactionManager.StartTransaction())
+                    var selectedId = selectionRes.Value.GetObjectIds()[0];
+                    using (var transaction = selectedId.Database.TransactionManager.StartTransaction())
                     {
-                        var e2 = t2.GetObject(id2, OpenMode.ForRead) as MgCTGCodeLabel;
-                        pVarData = e2.FontSize;
+                        var selectedLabel = transaction.GetObject(selectedId, OpenMode.ForRead) as MgCTGCodeLabel;
+                        pVarData = selectedLabel.FontSize;
                     }
 
                 }
@@ -92,45 +92,45 @@ namespace WuKong
                 var ids = selectionRes.Value;
                 if (ids.Count == 1)
                 {
-                    var ed2 = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                    var id2 = selectionRes.Value.GetObjectIds()[0];
-                    using (var mLock = ed2.LockDocument())
+                    var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                    var selectedId = selectionRes.Value.GetObjectIds()[0];
+                    using (var mLock = doc.LockDocument())
                     {
-                        using (var t2 = id2.Database.TransactionManager.StartTransaction())
+                        using (var transaction = selectedId.Database.TransactionManager.StartTransaction())
                         {
-                            var e2 = t2.GetObject(id2, OpenMode.ForRead) as MgCTGCodeLabel;
-                            var type = e2.LabelType;
-                            var subassemblyId = e2.SubassemblyId;
+                            var selectedLabel = transaction.GetObject(selectedId, OpenMode.ForRead) as MgCTGCodeLabel;
+                            var type = selectedLabel.LabelType;
+                            var subassemblyId = selectedLabel.SubassemblyId;
                             if (!subassemblyId.IsNull)
                             {
                                 var subassembly = subassemblyId.GetObject(OpenMode.ForRead) as Subassembly;
-                                var assemblyId2 = subassembly.AssemblyId;
-                                var helper2 = new AssemblyLabelFinder(assemblyId2);
-                                var ids2 = helper2.GetLabels();
-                                foreach (var id in ids2)
+                                var assemblyId = subassembly.AssemblyId;
+                                var labelFinder = new AssemblyLabelFinder(assemblyId);
+                                var labelIds = labelFinder.GetLabels();
+                                foreach (var id in labelIds)
                                 {
-                                    var lv = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
-                                    if (lv.LabelType != type)
+                                    var label = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
+                                    if (label.LabelType != type)
                                         continue;
-                                    lv.FontSize = fontSize;
+                                    label.FontSize = fontSize;
                                 }
                             }
                             else
                             {
-                                var list = id2.Database.FindEntities<MgCTGCodeLabel>();
-                                foreach (var lv in list)
+                                var list = selectedId.Database.FindEntities<MgCTGCodeLabel>();
+                                foreach (var id in list)
                                 {
                                     
-                                    var l = lv.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
-                                    if (l.LabelType != type)
+                                    var label = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
+                                    if (label.LabelType != type)
                                         continue;
-                                    l.FontSize = fontSize;
+                                    label.FontSize = fontSize;
 
                                 }
 
                             }
 
-                            t2.Commit();
+                            transaction.Commit();
                         }
                     }
 
@@ -207,11 +207,11 @@ namespace WuKong
                 var ids = selectionRes.Value;
                 if (ids.Count == 1)
                 {
-                    var id2 = selectionRes.Value.GetObjectIds()[0];
-                    using (var t2 = id2.Database.TransactionManager.StartTransaction())
+                    var selectedId = selectionRes.Value.GetObjectIds()[0];
+                    using (var transaction = selectedId.Database.TransactionManager.StartTransaction())
                     {
-                        var e2 = t2.GetObject(id2, OpenMode.ForRead) as MgCTGCodeLabel;
-                        pVarData = e2.OffsetY;
+                        var selectedLabel = transaction.GetObject(selectedId, OpenMode.ForRead) as MgCTGCodeLabel;
+                        pVarData = selectedLabel.OffsetY;
                     }
 
                 }
@@ -233,44 +233,44 @@ namespace WuKong
                 var ids = selectionRes.Value;
                 if (ids.Count == 1)
                 {
-                    var ed2 = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                    var id2 = selectionRes.Value.GetObjectIds()[0];
-                    using (var mLock = ed2.LockDocument())
+                    var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                    var selectedId = selectionRes.Value.GetObjectIds()[0];
+                    using (var mLock = doc.LockDocument())
                     {
-                        using (var t2 = id2.Database.TransactionManager.StartTransaction())
+                        using (var transaction = selectedId.Database.TransactionManager.StartTransaction())
                         {
-                            var e2 = t2.GetObject(id2, OpenMode.ForRead) as MgCTGCodeLabel;
-                            var isPointLabel = e2.IsPointLabel;
-                            var subassemblyId = e2.SubassemblyId;
+                            var selectedLabel = transaction.GetObject(selectedId, OpenMode.ForRead) as MgCTGCodeLabel;
+                            var isPointLabel = selectedLabel.IsPointLabel;
+                            var subassemblyId = selectedLabel.SubassemblyId;
 
                             if (!subassemblyId.IsNull)
                             {
                                 var subassembly = subassemblyId.GetObject(OpenMode.ForRead) as Subassembly;
-                                var assemblyId2 = subassembly.AssemblyId;
-                                var helper2 = new AssemblyLabelFinder(assemblyId2);
-                                var ids2 = helper2.GetLabels();
-                                foreach (var id in ids2)
+                                var assemblyId = subassembly.AssemblyId;
+                                var labelFinder = new AssemblyLabelFinder(assemblyId);
+                                var labelIds = labelFinder.GetLabels();
+                                foreach (var id in labelIds)
                                 {
-                                    var lv = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
-                                    if (lv.IsPointLabel != isPointLabel)
+                                    var label = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
+                                    if (label.IsPointLabel != isPointLabel)
                                         continue;
-                                    lv.OffsetY = offsety;
+                                    label.OffsetY = offsety;
                                 }
                             }
                             else
                             {
-                                foreach (var id in id2.Database.FindEntities<MgCTGCodeLabel>())
+                                foreach (var id in selectedId.Database.FindEntities<MgCTGCodeLabel>())
                                 {
-                                    var lv = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
-                                    if (lv.LabelType != e2.LabelType || lv.IsPointLabel != isPointLabel)
+                                    var label = id.GetObject(OpenMode.ForWrite) as MgCTGCodeLabel;
+                                    if (label.LabelType != selectedLabel.LabelType || label.IsPointLabel != isPointLabel)
                                         continue;
-                                    lv.OffsetY = offsety;
+                                    label.OffsetY = offsety;
                                 }
                             }
 
 
 
-                            t2.Commit();
+                            transaction.Commit();
                         }
                     }
 
