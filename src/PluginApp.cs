@@ -18,11 +18,11 @@ namespace WuKong
         {
             try
             {
-                string settingDirectoryPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string dllPath2 = Path.Combine(settingDirectoryPath, "WuKongMgd.dll");
-                Assembly.LoadFrom(dllPath2);
-                dllPath2 = Path.Combine(settingDirectoryPath, "asdkOPMNetExt.dll");
-                Assembly.LoadFrom(dllPath2);
+                string pluginDirectoryPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                string dllPath = Path.Combine(pluginDirectoryPath, "WuKongMgd.dll");
+                Assembly.LoadFrom(dllPath);
+                dllPath = Path.Combine(pluginDirectoryPath, "asdkOPMNetExt.dll");
+                Assembly.LoadFrom(dllPath);
 
                 Dictionary d = SystemObjects.ClassDictionary;
                 RXClass r = (RXClass)d.At("CTGCodeLabel");
