@@ -59,7 +59,7 @@ namespace AssemblyLabeling
                     }
                 }
 
-                var labelIds = (assemblyId.Database).FindEntities<MgCTGCodeLabel>();
+                var labelIds = assemblyId.Database.FindEntities<MgCTGCodeLabel>();
 
                 if (kind == allLabels)
                 {
